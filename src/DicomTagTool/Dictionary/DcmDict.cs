@@ -1,0 +1,14 @@
+namespace DicomTagTool
+{
+    internal class DictEntry
+    {
+        public string Keyword;
+        public string VR;
+        public string ChineseName;
+
+        public string DisplayName
+        {
+            get { return string.IsNullOrEmpty(ChineseName) ? Keyword : ChineseName; }
+        }
+    }
+}
