@@ -1,6 +1,6 @@
 namespace DicomTagTool
 {
-    internal enum RuleAction { Set, Blank, Delete, None }
+    internal enum RuleAction { Set, Blank, Delete, None, Insert }
 
     internal static class TS
     {

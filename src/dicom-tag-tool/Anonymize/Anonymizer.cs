@@ -214,10 +214,10 @@ namespace DicomTagTool
                 int r = RemapUids(f, ds, uidMap);
                 if (f.Meta != null)
                 {
-                    string mid = ds.GetString(DicomElement.TagSOPInstanceUID, Encoding.ASCII);
+                    string mid = ds.GetString(Tg.SOPInstanceUID, Encoding.ASCII);
                     if (!string.IsNullOrEmpty(mid))
                     {
-                        TagEditor.SetString(f, f.Meta, DicomReader.TagMediaSOPInstanceUID, mid);
+                        TagEditor.SetString(f, f.Meta, Tg.MediaStorageSOPInstanceUID, mid);
                         r++;
                     }
                 }

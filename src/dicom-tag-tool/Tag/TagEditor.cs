@@ -76,14 +76,14 @@ namespace DicomTagTool
                 }
 
                 // 改了字符集本身，后面的编码立即跟着换
-                if (r.Tag == DicomElement.TagSpecificCharacterSet) f.ResetEncoding();
+                if (r.Tag == Tg.SpecificCharacterSet) f.ResetEncoding();
             }
 
             if (generateNewUid)
             {
                 string uid = Util.NewUid();
-                SetString(f, f.Dataset, DicomElement.TagSOPInstanceUID, uid);
-                if (f.Meta != null) SetString(f, f.Meta, DicomReader.TagMediaSOPInstanceUID, uid);
+                SetString(f, f.Dataset, Tg.SOPInstanceUID, uid);
+                if (f.Meta != null) SetString(f, f.Meta, Tg.MediaStorageSOPInstanceUID, uid);
                 changes.Add("生成新的 SOP Instance UID: " + uid); n++;
             }
             return n;
@@ -105,7 +105,7 @@ namespace DicomTagTool
             }
             if (nonAscii.Count == 0) return;
 
-            string existing = f.Dataset.GetString(DicomElement.TagSpecificCharacterSet, Encoding.ASCII);
+            string existing = f.Dataset.GetString(Tg.SpecificCharacterSet, Encoding.ASCII);
             bool noCharset = string.IsNullOrEmpty(existing);
 
             // 看当前编码能否表达这些非 ASCII 值
@@ -123,9 +123,9 @@ namespace DicomTagTool
                 Transcode(f.Dataset, cur, target);
             }
             // 写入声明（CS 用 ASCII，内容是 "GB18030"）
-            DicomElement cs = new DicomElement { Tag = DicomElement.TagSpecificCharacterSet, VR = "CS" };
+            DicomElement cs = new DicomElement { Tag = Tg.SpecificCharacterSet, VR = "CS" };
             cs.Value = Encoding.ASCII.GetBytes("GB18030 ");
-            f.Dataset.Remove(DicomElement.TagSpecificCharacterSet);
+            f.Dataset.Remove(Tg.SpecificCharacterSet);
             f.Dataset.InsertSorted(cs);
             f.ResetEncoding();
         }

@@ -1,0 +1,55 @@
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace DicomTagTool.Tests
+{
+    public class TagDiffTests
+    {
+        const uint InstitutionName = 0x00080080;
+        const uint StudyDescription = 0x00081030;
+        const uint ReferencedImageSequence = 0x00081140;
+        const uint ReferencedSOPClassUID = 0x00081150;
+
+        // 查看标签：改动前后对比出新增、修改、删除，序列内的变更在下一层
+        [Fact]
+        public void ViewerShowsAddedChangedDeletedAndNestedRows()
+        {
+            byte[] bytes = Dcm.File(Dcm.ExplicitLE,
+                Dcm.E(StudyDescription, "LO", "CT HEAD"),
+                Dcm.Undefined(ReferencedImageSequence, "SQ"), Dcm.Mark(Tg.Item, 0xFFFFFFFF),
+                Dcm.E(ReferencedSOPClassUID, "UI", "1.2.3"), Dcm.E(Tg.ReferencedSOPInstanceUID, "UI", "1.2.4"),
+                Dcm.Mark(Tg.ItemDelimitation, 0), Dcm.Mark(Tg.SequenceDelimitation, 0),
+                Dcm.E(Tg.PatientName, "PN", "OLD"));
+            DicomFile before = DicomFile.Parse(bytes), after = DicomFile.Parse(bytes);
+            var rules = new List<TagRule>
+            {
+                new TagRule { Tag = Tg.PatientName, Action = RuleAction.Set, Value = "NEW" },
+                new TagRule { Tag = InstitutionName, Action = RuleAction.Set, Value = "HOSP" },
+                new TagRule { Tag = StudyDescription, Action = RuleAction.Delete },
+            };
+            TagEditor.ApplyRules(after, rules, false, new List<string>());
+            DicomDataset item = after.Dataset.Get(ReferencedImageSequence).Items[0].Dataset;
+            TagEditor.SetString(after, item, Tg.ReferencedSOPInstanceUID, "9.9.9");
+
+            int changes;
+            List<DiffRow> rows = TagDiff.Build(before, after, out changes);
+
+            Assert.Equal(2, Util.Group(rows[0].Tag));
+            DiffRow Row(uint tag) => rows.Single(r => r.Tag == tag);
+            Assert.Equal(new[] { "修改", "OLD", "NEW" }, new[] { Row(Tg.PatientName).Kind, Row(Tg.PatientName).Old, Row(Tg.PatientName).New });
+            Assert.Equal(new[] { "新增", null, "HOSP" }, new[] { Row(InstitutionName).Kind, Row(InstitutionName).Old, Row(InstitutionName).New });
+            Assert.Equal(new[] { "删除", "CT HEAD", null }, new[] { Row(StudyDescription).Kind, Row(StudyDescription).Old, Row(StudyDescription).New });
+            DiffRow nested = Row(Tg.ReferencedSOPInstanceUID);
+            Assert.Equal(1, nested.Depth);
+            Assert.Equal(new[] { "修改", "1.2.4", "9.9.9" }, new[] { nested.Kind, nested.Old, nested.New });
+            Assert.False(Row(ReferencedSOPClassUID).Changed);
+            Assert.Equal(4, changes);
+            Assert.Equal(changes, rows.Count(r => r.Changed));
+
+            List<DiffRow> plain = TagDiff.Build(before, null, out changes);
+            Assert.Equal(0, changes);
+            Assert.All(plain, r => Assert.True(!r.Changed && r.New == r.Old));
+        }
+    }
+}
