@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -48,7 +49,7 @@ namespace DicomTagTool
                 // 序列：按位置配对条目，条目内的元素深一层
                 List<DicomItem> ix = ex != null && ex.Items != null ? ex.Items : new List<DicomItem>();
                 List<DicomItem> iy = ey != null && ey.Items != null ? ey.Items : new List<DicomItem>();
-                for (int i = 0; i < System.Math.Max(ix.Count, iy.Count); i++)
+                for (int i = 0; i < Math.Max(ix.Count, iy.Count); i++)
                 {
                     var item = new DiffRow { Tag = Tg.Item, Depth = depth + 1, VR = "" };
                     if (i < ix.Count) item.Old = "第 " + (i + 1) + " 个条目";
