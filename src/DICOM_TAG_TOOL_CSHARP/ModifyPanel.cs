@@ -255,6 +255,7 @@ namespace DicomTagTool
         public void AddRule(uint tag, RuleAction act, string value)
         {
             int i = _grid.Rows.Add();
+            _grid.EndEdit();    // 表格显示时 Rows.Add() 会在空单元格上打开编辑框，先关掉，免得它把刚填的标签写回成空
             DataGridViewRow row = _grid.Rows[i];
             row.Cells["tag"].Value = Util.TagToString(tag);
             FillNameCells(row, tag);
