@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace DicomTagTool.Tests
@@ -50,6 +53,39 @@ namespace DicomTagTool.Tests
             List<DiffRow> plain = TagDiff.Build(before, null, out changes);
             Assert.Equal(0, changes);
             Assert.All(plain, r => Assert.True(!r.Changed && r.New == r.Old));
+        }
+
+        // 预览全部文件：匿名化设置取不到（null）时提示并停下，不把每个文件都记成读取失败
+        [Fact]
+        public void PreviewAllStopsWhenAnonymizationSettingsAreInvalid()
+        {
+            string dir = Dcm.NewDir();
+            Dcm.Write(dir, "a.dcm", Dcm.File(Dcm.ExplicitLE, Dcm.E(Tg.PatientName, "PN", "OLD")));
+            var boxes = new List<string>();
+            using (var form = new Form { ClientSize = new System.Drawing.Size(1120, 660) })
+            using (var closer = new Timer { Interval = 200 })
+            {
+                var viewer = new ViewerPanel(s => { }) { Dock = DockStyle.Fill, AnonOptionsProvider = () => null };
+                form.Controls.Add(viewer);
+                form.Show();
+                closer.Tick += delegate   // 关掉弹出的消息框
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray()) { boxes.Add(box.Text); box.Close(); }
+                };
+                closer.Start();
+                void Pump(Func<bool> until) { for (int i = 0; i < 100 && !until(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); } }
+                Control Find(Control c, Func<Control, bool> p) => p(c) ? c : c.Controls.Cast<Control>().Select(x => Find(x, p)).FirstOrDefault(x => x != null);
+                var files = (ListBox)Find(viewer, c => c is ListBox);
+
+                viewer.StartPreview(1, dir);
+                Pump(() => files.Items.Count == 1);
+                ((Button)Find(viewer, c => c is Button && c.Text == "预览全部文件")).PerformClick();
+                Pump(() => false);
+
+                Assert.Equal(new[] { "提示" }, boxes);
+                Assert.Null(((PreviewFile)files.Items[0]).Error);
+            }
+            Directory.Delete(dir, true);
         }
     }
 }

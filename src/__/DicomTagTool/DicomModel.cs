@@ -720,7 +720,7 @@ namespace DicomTagTool
             }
             catch
             {
-                try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
+                try { if (File.Exists(tmp) && File.Exists(path)) File.Delete(tmp); } catch { }   // 原文件已删时留下临时文件
                 throw;
             }
         }

@@ -498,11 +498,11 @@ namespace DicomTagTool
             List<TagRule> rules = scheme == 0 && ModifyRulesProvider != null ? ModifyRulesProvider() : null;
             bool gin = GinProvider != null && GinProvider();
             AnonOptions anon = scheme == 1 && AnonOptionsProvider != null ? AnonOptionsProvider() : null;
-            if (scheme == 0 && rules == null)
+            if (scheme == 0 && rules == null || scheme == 1 && anon == null)
             {
                 _tick.Stop();
                 SetBusy(false);
-                MessageBox.Show("【修改标签】页的规则填写有误，请先修正。", "提示");
+                MessageBox.Show(scheme == 0 ? "【修改标签】页的规则填写有误，请先修正。" : "【DICOM 匿名化】页的设置填写有误，请先修正。", "提示");
                 return;
             }
 
