@@ -511,18 +511,13 @@ namespace DicomTagTool
 
     internal class DicomFile
     {
-        private const string UID_IVRLE = "1.2.840.10008.1.2";            // 隐式 VR 小端
-        private const string UID_EVRLE_LE = "1.2.840.10008.1.2.1";       // 显式 VR 小端
-        private const string UID_EVRLE_DFL = "1.2.840.10008.1.2.1.99";   // 显式 VR 小端，DEFLATE 压缩
-        private const string UID_EVRLE_BE = "1.2.840.10008.1.2.2";       // 显式 VR 大端
-
         public byte[] Preamble;          // 128 字节，可能为 null
         public bool HasPreamble;
         public DicomDataset Meta;        // (0002,0000) 起的文件元信息；可能为 null
         public DicomDataset Dataset;     // 主数据集
 
         /// <summary>当前传输语法。</summary>
-        public string TransferSyntax = UID_EVRLE_LE;
+        public string TransferSyntax = TS.ExplicitVRLittleEndian;
         public bool BigEndian;
         public bool ExplicitVR = true;
         public bool Deflated;
@@ -580,13 +575,13 @@ namespace DicomTagTool
             var vr2 = Encoding.ASCII.GetString(b, 4, 2);
             bool groupLE = (g == 0x0002 || g == 0x0008);
             bool groupBE = (g2 == 0x0002 || g2 == 0x0008);
-            if (groupLE && Util.IsValidVR(vr2)) return UID_EVRLE_LE;
-            if (groupBE && Util.IsValidVR(vr2)) return UID_EVRLE_BE;
+            if (groupLE && Util.IsValidVR(vr2)) return TS.ExplicitVRLittleEndian;
+            if (groupBE && Util.IsValidVR(vr2)) return TS.ExplicitVRBigEndian;
             if (groupLE)
             {
                 // 纯隐式：组号 + 合法 32 位长度
                 var length = (uint)(b[4] | (b[5] << 8) | (b[6] << 16) | (b[7] << 24));
-                if (length <= 0x100000) return UID_IVRLE;   // 头元素长度不可能 >1MB
+                if (length <= 0x100000) return TS.ImplicitVRLittleEndian;   // 头元素长度不可能 >1MB
             }
             return null;
         }
@@ -626,7 +621,7 @@ namespace DicomTagTool
                 f.Meta = rdr.ReadMetaGroup(all.Length);
                 pos = rdr.Position;
                 var ts = Util.TrimValue(f.Meta.GetString(0x00020010, Encoding.ASCII));
-                f.TransferSyntax = string.IsNullOrEmpty(ts) ? UID_EVRLE_LE : ts;
+                f.TransferSyntax = string.IsNullOrEmpty(ts) ? TS.ExplicitVRLittleEndian : ts;
             }
             else
             {
@@ -662,9 +657,9 @@ namespace DicomTagTool
         {
             switch (TransferSyntax)
             {
-                case UID_IVRLE:      ExplicitVR = false; BigEndian = false; Deflated = false; break;
-                case UID_EVRLE_BE:   ExplicitVR = true;  BigEndian = true;  Deflated = false; break;
-                case UID_EVRLE_DFL:  ExplicitVR = true;  BigEndian = false; Deflated = true;  break;
+                case TS.ImplicitVRLittleEndian: ExplicitVR = false; BigEndian = false; Deflated = false; break;
+                case TS.ExplicitVRBigEndian:    ExplicitVR = true;  BigEndian = true;  Deflated = false; break;
+                case TS.DeflatedExplicitVRLE:   ExplicitVR = true;  BigEndian = false; Deflated = true;  break;
                 default:             ExplicitVR = true;  BigEndian = false; Deflated = false; break; // 小端显式及其他
             }
         }
