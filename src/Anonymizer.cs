@@ -129,8 +129,8 @@ namespace DicomTagTool
         /// <summary>这些标签的值按同一映射替换为同一个新 UID（递归到所有序列）</summary>
         static readonly uint[] UidTags =
         {
-            0x00080014, 0x00080018, 0x00081155, 0x00041511, 0x0020000D, 0x0020000E,
-            0x00200052, 0x00200200, 0x00880140, 0x00281199, 0x00203401,
+            0x00080014, Tg.SOPInstanceUID, Tg.ReferencedSOPInstanceUID, 0x00041511, Tg.StudyInstanceUID, Tg.SeriesInstanceUID,
+            Tg.FrameOfReferenceUID, Tg.SynchronizationFrameOfReferenceUID, 0x00880140, 0x00281199, 0x00203401,
         };
         static readonly HashSet<uint> UidTagSet = new HashSet<uint>(UidTags);
 
@@ -155,15 +155,15 @@ namespace DicomTagTool
             Encoding enc = f.TextEncoding;
 
             // 读取原 PatientID 用于假名
-            string origId = ds.GetString(0x00100020, enc);
-            string origName = ds.GetString(0x00100010, enc);
+            string origId = ds.GetString(Tg.PatientID, enc);
+            string origName = ds.GetString(Tg.PatientName, enc);
 
             // 假名化 PatientName / PatientID
             if (o.PseudoPatient)
             {
                 string ps = pseudo.Pseudo(origId);
-                TagEditor.SetString(f, ds, 0x00100010, ps);
-                TagEditor.SetString(f, ds, 0x00100020, ps);
+                TagEditor.SetString(f, ds, Tg.PatientName, ps);
+                TagEditor.SetString(f, ds, Tg.PatientID, ps);
                 changes.Add("患者身份 \"" + origName + "\" / \"" + origId + "\" → " + ps);
                 n += 2;
             }
@@ -171,13 +171,13 @@ namespace DicomTagTool
             // 出生日期仅保留年份
             if (o.BirthYearOnly)
             {
-                string bd = ds.GetString(0x00100030, enc);
+                string bd = ds.GetString(Tg.PatientBirthDate, enc);
                 if (bd.Length >= 4)
                 {
                     string nd = bd.Substring(0, 4) + "0101";
                     if (nd != bd)
                     {
-                        TagEditor.SetString(f, ds, 0x00100030, nd);
+                        TagEditor.SetString(f, ds, Tg.PatientBirthDate, nd);
                         changes.Add("出生日期 " + bd + " → " + nd);
                         n++;
                     }

@@ -167,8 +167,8 @@ namespace DicomTagTool
                 var save = _pos;
                 ushort g = U16(), el = U16();
                 var tag = ((uint)g << 16) | el;
-                if (tag == 0xFFFEE00D) { U32(); return ds; }   // 项结束
-                if (tag == 0xFFFEE0DD) { U32(); return ds; }   // 序列分隔
+                if (tag == Tg.ItemDelimitation) { U32(); return ds; }       // 项结束
+                if (tag == Tg.SequenceDelimitation) { U32(); return ds; }   // 序列分隔
                 _pos = save;
                 var e = ReadElement(end);
                 if (e == null) break;
@@ -269,8 +269,8 @@ namespace DicomTagTool
                 var tag = ((uint)g << 16) | el;
                 var len = U32();
 
-                if (tag == 0xFFFEE0DD) break;                       // 序列分隔
-                if (tag != 0xFFFEE000) { _pos = save; break; }      // 容错：不是条目
+                if (tag == Tg.SequenceDelimitation) break;          // 序列分隔
+                if (tag != Tg.Item) { _pos = save; break; }         // 容错：不是条目
 
                 var item = new DicomItem();
                 if (len == 0xFFFFFFFF)
@@ -300,13 +300,13 @@ namespace DicomTagTool
                 ushort g = U16(), el = U16();
                 var tag = ((uint)g << 16) | el;
                 var len = U32();
-                if (tag == 0xFFFEE0DD)
+                if (tag == Tg.SequenceDelimitation)
                 {
                     var raw = new byte[save - begin];
                     System.Buffer.BlockCopy(_b, begin, raw, 0, raw.Length);
                     return raw;
                 }
-                if (tag != 0xFFFEE000) throw new DicomParseException("封装像素数据结构异常");
+                if (tag != Tg.Item) throw new DicomParseException("封装像素数据结构异常");
                 if (len == 0xFFFFFFFF || len > end - _pos)
                     throw new DicomParseException("封装像素数据分片长度异常");
                 _pos += (int)len;                                   // 精确按 Item 长度跳过（容错截断）
@@ -531,7 +531,7 @@ namespace DicomTagTool
             {
                 if (_enc == null)
                 {
-                    var raw = Dataset != null ? Dataset.GetString(0x00080005, Encoding.ASCII) : "";
+                    var raw = Dataset != null ? Dataset.GetString(Tg.SpecificCharacterSet, Encoding.ASCII) : "";
                     _enc = Util.EncodingForCharset(raw);
                 }
                 return _enc;
@@ -620,7 +620,7 @@ namespace DicomTagTool
                 var rdr = new DicomReader(all, pos, true, false);
                 f.Meta = rdr.ReadMetaGroup(all.Length);
                 pos = rdr.Position;
-                var ts = Util.TrimValue(f.Meta.GetString(0x00020010, Encoding.ASCII));
+                var ts = Util.TrimValue(f.Meta.GetString(Tg.TransferSyntaxUID, Encoding.ASCII));
                 f.TransferSyntax = string.IsNullOrEmpty(ts) ? TS.ExplicitVRLittleEndian : ts;
             }
             else
@@ -681,10 +681,10 @@ namespace DicomTagTool
                 ms.Write(new byte[] { (byte)'D', (byte)'I', (byte)'C', (byte)'M' }, 0, 4);
 
                 // 组长度元素：实时算出后元信息组的字节数
-                var glen = Meta.Get(0x00020000);
+                var glen = Meta.Get(Tg.FileMetaGroupLength);
                 if (glen == null)
                 {
-                    glen = new DicomElement { Tag = 0x00020000, VR = "UL" };
+                    glen = new DicomElement { Tag = Tg.FileMetaGroupLength, VR = "UL" };
                     Meta.InsertSorted(glen);
                 }
                 uint total = 0;

@@ -269,8 +269,8 @@ namespace DicomTagTool
         private void LoadDefaultRules()
         {
             _grid.Rows.Clear();
-            AddRule(0x00100010, RuleAction.Set, "ANONYMIZED");  // PatientName
-            AddRule(0x00100020, RuleAction.Set,   "**");        // PatientID
+            AddRule(Tg.PatientName, RuleAction.Set, "ANONYMIZED");
+            AddRule(Tg.PatientID, RuleAction.Set,   "**");
             AddRule(0x00080080, RuleAction.Set,   "**");        // InstitutionName
             AddRule(0x00080081, RuleAction.Set,   "**");        // InstitutionAddress
             AddRule(0x00080090, RuleAction.Set,   "**");        // ReferringPhysicianName
