@@ -55,9 +55,8 @@ namespace DicomTagTool
             Panel head = UI.Row(34);
             head.Controls.Add(UI.Title("DICOM 匿名化（去除患者隐私信息）"));
 
-            TextBox dir; Button browse;
-            Panel dirRow = UI.PathRow("目录:", out dir, out browse, 60);
-            _dir = dir;
+            Button browse;
+            Panel dirRow = UI.PathRow("目录:", out _dir, out browse, 60);
             browse.Click += delegate
             {
                 string p = UI.PickFolder(this, _dir.Text);

@@ -18,7 +18,7 @@ namespace DicomTagTool
                         _map = new Dictionary<uint, DictEntry>(TABLE.Length);
                         for (int i = 0; i < TABLE.Length; i++)
                         {
-                            string[] parts = TABLE[i].Split(new char[] { '|' });
+                            string[] parts = TABLE[i].Split('|');
                             uint tag = uint.Parse(parts[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture);
                             DictEntry entry = new DictEntry();
                             entry.Keyword = parts[1];

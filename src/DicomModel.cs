@@ -251,7 +251,7 @@ namespace DicomTagTool
             else
             {
                 el.Value = new byte[length];
-                System.Buffer.BlockCopy(_b, _pos, el.Value, 0, (int)length);
+                Buffer.BlockCopy(_b, _pos, el.Value, 0, (int)length);
                 _pos += (int)length;
             }
             return el;
@@ -303,7 +303,7 @@ namespace DicomTagTool
                 if (tag == Tg.SequenceDelimitation)
                 {
                     var raw = new byte[save - begin];
-                    System.Buffer.BlockCopy(_b, begin, raw, 0, raw.Length);
+                    Buffer.BlockCopy(_b, begin, raw, 0, raw.Length);
                     return raw;
                 }
                 if (tag != Tg.Item) throw new DicomParseException("封装像素数据结构异常");
@@ -313,7 +313,7 @@ namespace DicomTagTool
             }
             // 没遇到分隔符就读到块尾：把剩余内容整段当作封装数据
             var tail = new byte[end - begin];
-            System.Buffer.BlockCopy(_b, begin, tail, 0, tail.Length);
+            Buffer.BlockCopy(_b, begin, tail, 0, tail.Length);
             _pos = end;
             return tail;
         }

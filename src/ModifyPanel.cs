@@ -50,9 +50,8 @@ namespace DicomTagTool
             Panel title = UI.Row(34);
             title.Controls.Add(UI.Title("批量修改 DICOM 标签"));
 
-            TextBox dir; Button browse;
-            Panel rowDir = UI.PathRow("目录:", out dir, out browse, 60);
-            _dir = dir;
+            Button browse;
+            Panel rowDir = UI.PathRow("目录:", out _dir, out browse, 60);
             browse.Click += delegate
             {
                 string p = UI.PickFolder(this, _dir.Text);

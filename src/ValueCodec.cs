@@ -97,7 +97,7 @@ namespace DicomTagTool
                 return DisplayNumeric(el, bigEndian);
 
             // 其余按文本显示；过长的视为二进制
-            if ((vr == "OB" || vr == "OW" || vr == "UN" || vr == "OD" || vr == "OF"))
+            if (vr == "OB" || vr == "OW" || vr == "UN" || vr == "OD" || vr == "OF")
             {
                 if (el.Value.Length > 64)
                     return "<二进制数据，" + el.Value.Length + " 字节>";

@@ -100,9 +100,8 @@ namespace DicomTagTool
             var header = UI.Row(34);
             header.Controls.Add(UI.Title("查看标签 / 变更预览"));
 
-            TextBox dirBox; Button dirBtn;
-            var dirRow = UI.PathRow("目录:", out dirBox, out dirBtn, 60);
-            _dir = dirBox;
+            Button dirBtn;
+            var dirRow = UI.PathRow("目录:", out _dir, out dirBtn, 60);
             dirBtn.Click += delegate
             {
                 string d = UI.PickFolder(this, _dir.Text);
@@ -175,7 +174,7 @@ namespace DicomTagTool
             var hint = new Label
             {
                 Text = "　绿色 = 新增　黄色 = 修改　红色 = 删除　（双击一行可把该标签加入修改规则）",
-                ForeColor = System.Drawing.Color.Gray,
+                ForeColor = Color.Gray,
                 AutoSize = true,
                 Margin = new Padding(10, 9, 0, 0)
             };
@@ -190,7 +189,7 @@ namespace DicomTagTool
             _info = new Label
             {
                 Text = "选择一个目录后点【扫描目录】，左侧会列出全部 DICOM 文件。",
-                ForeColor = System.Drawing.Color.Gray,
+                ForeColor = Color.Gray,
                 Dock = DockStyle.Fill,
                 TextAlign = ContentAlignment.MiddleLeft
             };
@@ -210,7 +209,7 @@ namespace DicomTagTool
             };
 
             var filesGb = new GroupBox { Text = " 文件列表 ", Dock = DockStyle.Fill, Padding = new Padding(6, 4, 6, 6) };
-            _files = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, Font = new System.Drawing.Font("Consolas", 9f) };
+            _files = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, Font = new Font("Consolas", 9f) };
             _files.SelectedIndexChanged += delegate { ShowSelectedFile(); };
             filesGb.Controls.Add(_files);
             split.Panel1.Controls.Add(filesGb);
@@ -224,7 +223,7 @@ namespace DicomTagTool
                 AllowUserToDeleteRows = false,
                 AllowUserToResizeRows = false,
                 RowHeadersVisible = false,
-                BackgroundColor = System.Drawing.Color.White,
+                BackgroundColor = Color.White,
                 SelectionMode = DataGridViewSelectionMode.FullRowSelect,
                 MultiSelect = false
             };
