@@ -99,21 +99,21 @@ namespace DicomTagTool
             _tags.BackgroundColor = Color.White;
             _tags.SelectionMode = DataGridViewSelectionMode.CellSelect;   // 只选中单元格，清晰
 
-            DataGridViewTextBoxColumn c1 = new DataGridViewTextBoxColumn();
-            c1.HeaderText = "标签"; c1.Name = "tag"; c1.Width = 110;
-            DataGridViewTextBoxColumn c2 = new DataGridViewTextBoxColumn();
-            c2.HeaderText = "中文名称"; c2.Name = "name"; c2.Width = 200; c2.ReadOnly = true;
-            c2.DefaultCellStyle.BackColor = Color.FromArgb(244, 244, 244);   // 只读列：灰底
-            DataGridViewTextBoxColumn c3 = new DataGridViewTextBoxColumn();
-            c3.HeaderText = "英文名称"; c3.Name = "eng"; c3.ReadOnly = true;
-            c3.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;           // 占满剩余宽度
-            c3.DefaultCellStyle.BackColor = Color.FromArgb(244, 244, 244);
-            DataGridViewComboBoxColumn c5 = new DataGridViewComboBoxColumn();
-            c5.HeaderText = "操作"; c5.Name = "act"; c5.Width = 80;
-            c5.Items.AddRange(new object[] { "清空", "删除", "不操作" });
-            c5.FlatStyle = FlatStyle.Flat;                                   // 扁平下拉框，契合灰色主题
+            DataGridViewTextBoxColumn cTag = new DataGridViewTextBoxColumn();
+            cTag.HeaderText = "标签"; cTag.Name = "tag"; cTag.Width = 110;
+            DataGridViewTextBoxColumn cName = new DataGridViewTextBoxColumn();
+            cName.HeaderText = "中文名称"; cName.Name = "name"; cName.Width = 200; cName.ReadOnly = true;
+            cName.DefaultCellStyle.BackColor = Color.FromArgb(244, 244, 244);   // 只读列：灰底
+            DataGridViewTextBoxColumn cEng = new DataGridViewTextBoxColumn();
+            cEng.HeaderText = "英文名称"; cEng.Name = "eng"; cEng.ReadOnly = true;
+            cEng.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;            // 占满剩余宽度
+            cEng.DefaultCellStyle.BackColor = Color.FromArgb(244, 244, 244);
+            DataGridViewComboBoxColumn cAct = new DataGridViewComboBoxColumn();
+            cAct.HeaderText = "操作"; cAct.Name = "act"; cAct.Width = 80;
+            cAct.Items.AddRange(new object[] { "清空", "删除", "不操作" });
+            cAct.FlatStyle = FlatStyle.Flat;                                    // 扁平下拉框，契合灰色主题
 
-            _tags.Columns.AddRange(new DataGridViewColumn[] { c1, c2, c3, c5 });
+            _tags.Columns.AddRange(new DataGridViewColumn[] { cTag, cName, cEng, cAct });
 
             _tags.CellEndEdit += TagsCellEndEdit;
             _tags.DefaultValuesNeeded += delegate(object s, DataGridViewRowEventArgs e)
@@ -195,10 +195,10 @@ namespace DicomTagTool
             srow.Controls.Add(_status);
 
             Panel frow = UI.Row(44);
-            FlowLayoutPanel frow2 = new FlowLayoutPanel();
-            frow2.Dock = DockStyle.Fill;
-            frow2.WrapContents = false;
-            frow2.FlowDirection = FlowDirection.LeftToRight;
+            FlowLayoutPanel filterFlow = new FlowLayoutPanel();
+            filterFlow.Dock = DockStyle.Fill;
+            filterFlow.WrapContents = false;
+            filterFlow.FlowDirection = FlowDirection.LeftToRight;
             Label flbl = new Label(); flbl.Text = "文件过滤:"; flbl.AutoSize = true;
             flbl.Margin = new Padding(0, 11, 2, 0);
             _filter = new ComboBox();
@@ -210,8 +210,8 @@ namespace DicomTagTool
             Label note = new Label();
             note.Text = "（始终递归全部子文件夹，非 DICOM 文件将自动跳过）";
             note.ForeColor = Color.Gray; note.AutoSize = true; note.Margin = new Padding(16, 11, 0, 0);
-            frow2.Controls.AddRange(new Control[] { flbl, _filter, note });
-            frow.Controls.Add(frow2);
+            filterFlow.Controls.AddRange(new Control[] { flbl, _filter, note });
+            frow.Controls.Add(filterFlow);
 
             UI.Compose(this, new Control[] { head, dirRow, frow, cfgRow }, tagRow,
                        new Control[] { act, run, prow, srow });

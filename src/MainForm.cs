@@ -31,41 +31,41 @@ namespace DicomTagTool
 
             TabControl tabs = new TabControl();
             tabs.Padding = new Point(20, 5);          // gives the tab text breathing room (taller header)
-            TabPage t1 = new TabPage("修改标签");
-            t1.Controls.Add(modify); modify.Dock = DockStyle.Fill;
-            TabPage t2 = new TabPage("DICOM 匿名化");
-            t2.Controls.Add(anon); anon.Dock = DockStyle.Fill;
-            TabPage t3 = new TabPage("查看标签");
-            t3.Controls.Add(viewer); viewer.Dock = DockStyle.Fill;
-            tabs.TabPages.AddRange(new TabPage[] { t1, t2, t3 });
+            TabPage modifyTab = new TabPage("修改标签");
+            modifyTab.Controls.Add(modify); modify.Dock = DockStyle.Fill;
+            TabPage anonTab = new TabPage("DICOM 匿名化");
+            anonTab.Controls.Add(anon); anon.Dock = DockStyle.Fill;
+            TabPage viewerTab = new TabPage("查看标签");
+            viewerTab.Controls.Add(viewer); viewer.Dock = DockStyle.Fill;
+            tabs.TabPages.AddRange(new TabPage[] { modifyTab, anonTab, viewerTab });
 
             // Preview on the "查看标签" tab uses exactly the mode/options of the active page.
             viewer.ModifyRulesProvider = modify.RulesForPreview;
             viewer.GinProvider = () => modify.GenerateNewUid;
             viewer.AnonOptionsProvider = anon.CollectOptions;
             modify.PreviewRequested = delegate {
-                tabs.SelectedTab = t3;
+                tabs.SelectedTab = viewerTab;
                 viewer.StartPreview(0, modify.SelectedDirectory);
                 log.Log("已切到【查看标签】页，按【修改标签】页当前规则预览（不写入盘）");
             };
             anon.PreviewRequested = delegate {
-                tabs.SelectedTab = t3;
+                tabs.SelectedTab = viewerTab;
                 viewer.StartPreview(1, anon.SelectedDirectory);
                 log.Log("已切到【查看标签】页，按【匿名化】页当前设置预览（不写入盘）");
             };
             viewer.AddToRules += delegate(uint tag) {
                 modify.AddRule(tag, RuleAction.Set, "");
-                tabs.SelectedTab = t1;
+                tabs.SelectedTab = modifyTab;
                 log.Log("已将 " + Util.TagToString(tag) + " " + DicomDict.NameFor(tag) + " 加入规则表");
             };
 
             StatusStrip ss = new StatusStrip();
-            ToolStripStatusLabel lbl = new ToolStripStatusLabel();
-            lbl.Text = "内置 DICOM 字典 " + DicomDict.Count + " 条";
-            lbl.Spring = true; lbl.TextAlign = ContentAlignment.MiddleLeft;
-            ToolStripStatusLabel lbl2 = new ToolStripStatusLabel();
-            lbl2.Text = "九枢医学影像  v1.0   已注册 " + Lic.MachineCode;
-            ss.Items.Add(lbl); ss.Items.Add(lbl2);
+            ToolStripStatusLabel dictLabel = new ToolStripStatusLabel();
+            dictLabel.Text = "内置 DICOM 字典 " + DicomDict.Count + " 条";
+            dictLabel.Spring = true; dictLabel.TextAlign = ContentAlignment.MiddleLeft;
+            ToolStripStatusLabel regLabel = new ToolStripStatusLabel();
+            regLabel.Text = "九枢医学影像  v1.0   已注册 " + Lic.MachineCode;
+            ss.Items.Add(dictLabel); ss.Items.Add(regLabel);
 
             Controls.Add(tabs);
             Controls.Add(log);

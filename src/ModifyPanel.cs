@@ -59,9 +59,9 @@ namespace DicomTagTool
             };
 
             Panel rowOpt = UI.Row(44);
-            FlowLayoutPanel f1 = new FlowLayoutPanel();
-            f1.Dock = DockStyle.Fill; f1.WrapContents = false;
-            f1.FlowDirection = FlowDirection.LeftToRight;
+            FlowLayoutPanel optFlow = new FlowLayoutPanel();
+            optFlow.Dock = DockStyle.Fill; optFlow.WrapContents = false;
+            optFlow.FlowDirection = FlowDirection.LeftToRight;
 
             Label lblF = new Label(); lblF.Text = "文件过滤:"; lblF.AutoSize = true;
             lblF.Margin = new Padding(0, 11, 2, 0);
@@ -81,8 +81,8 @@ namespace DicomTagTool
             _threads.Value = Math.Max(1, Math.Min(64, Environment.ProcessorCount));
             _threads.Width = 50; _threads.Margin = new Padding(0, 7, 0, 4);
 
-            f1.Controls.AddRange(new Control[] { lblF, _filter, _gin, lblT, _threads });
-            rowOpt.Controls.Add(f1);
+            optFlow.Controls.AddRange(new Control[] { lblF, _filter, _gin, lblT, _threads });
+            rowOpt.Controls.Add(optFlow);
 
             // 说明
             Panel rowNote = UI.Row(22);

@@ -146,15 +146,15 @@ namespace DicomTagTool
                             Buffer.BlockCopy(v, i * 4, two, 0, 4);
                             if (bigEndian)
                             {
-                                ushort ga = (ushort)((two[0] << 8) | two[1]);
-                                ushort el2 = (ushort)((two[2] << 8) | two[3]);
-                                parts.Add(Util.TagToString((uint)ga << 16 | el2));
+                                ushort group = (ushort)((two[0] << 8) | two[1]);
+                                ushort element = (ushort)((two[2] << 8) | two[3]);
+                                parts.Add(Util.TagToString((uint)group << 16 | element));
                             }
                             else
                             {
-                                ushort ga = (ushort)(two[0] | (two[1] << 8));
-                                ushort el2 = (ushort)(two[2] | (two[3] << 8));
-                                parts.Add(Util.TagToString((uint)ga << 16 | el2));
+                                ushort group = (ushort)(two[0] | (two[1] << 8));
+                                ushort element = (ushort)(two[2] | (two[3] << 8));
+                                parts.Add(Util.TagToString((uint)group << 16 | element));
                             }
                         }
                         break;

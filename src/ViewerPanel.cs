@@ -111,7 +111,7 @@ namespace DicomTagTool
             var scanRow = UI.Row(44);
             var scanFlow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
 
-            var ftLab = new Label { Text = "文件过滤:", AutoSize = true, Margin = new Padding(0, 11, 2, 0) };
+            var filterLab = new Label { Text = "文件过滤:", AutoSize = true, Margin = new Padding(0, 11, 2, 0) };
             _filter = new ComboBox
             {
                 DropDownStyle = ComboBoxStyle.DropDown,
@@ -125,7 +125,7 @@ namespace DicomTagTool
             _scan.Margin = new Padding(10, 6, 0, 4);
             _scan.Click += delegate { Scan(); };
 
-            var schLab = new Label { Text = "预览方案:", AutoSize = true, Margin = new Padding(28, 11, 2, 0) };
+            var schemeLab = new Label { Text = "预览方案:", AutoSize = true, Margin = new Padding(28, 11, 2, 0) };
             _scheme = new ComboBox
             {
                 DropDownStyle = ComboBoxStyle.DropDownList,
@@ -145,10 +145,10 @@ namespace DicomTagTool
             _stop.Enabled = false;
             _stop.Click += delegate { if (_cts != null) _cts.Cancel(); _stop.Enabled = false; };
 
-            scanFlow.Controls.Add(ftLab);
+            scanFlow.Controls.Add(filterLab);
             scanFlow.Controls.Add(_filter);
             scanFlow.Controls.Add(_scan);
-            scanFlow.Controls.Add(schLab);
+            scanFlow.Controls.Add(schemeLab);
             scanFlow.Controls.Add(_scheme);
             scanFlow.Controls.Add(_previewAll);
             scanFlow.Controls.Add(_stop);
@@ -167,7 +167,7 @@ namespace DicomTagTool
             _showMode.SelectedIndex = 0;
             _showMode.SelectedIndexChanged += delegate { Refill(); };
 
-            var seaLab = new Label { Text = "搜索:", AutoSize = true, Margin = new Padding(24, 9, 2, 0) };
+            var searchLab = new Label { Text = "搜索:", AutoSize = true, Margin = new Padding(24, 9, 2, 0) };
             _search = new TextBox { Width = 240, Margin = new Padding(0, 5, 0, 4) };
             _search.TextChanged += delegate { Refill(); };
 
@@ -180,7 +180,7 @@ namespace DicomTagTool
             };
             showFlow.Controls.Add(showLab);
             showFlow.Controls.Add(_showMode);
-            showFlow.Controls.Add(seaLab);
+            showFlow.Controls.Add(searchLab);
             showFlow.Controls.Add(_search);
             showFlow.Controls.Add(hint);
             showRow.Controls.Add(showFlow);
@@ -365,25 +365,25 @@ namespace DicomTagTool
         // ============================================================
         private void ShowSelectedFile()
         {
-            PreviewFile row = _files.SelectedItem as PreviewFile;
-            if (row == null) return;
+            PreviewFile item = _files.SelectedItem as PreviewFile;
+            if (item == null) return;
             try
             {
                 int changes;
                 string note;
                 _rows.Clear();
-                _rows.AddRange(BuildDiff(row.Path, out changes, out note));
-                row.Changes = changes;
+                _rows.AddRange(BuildDiff(item.Path, out changes, out note));
+                item.Changes = changes;
                 _info.Text = note;
                 Refill();
             }
             catch (Exception ex)
             {
-                row.Error = ex.Message;
+                item.Error = ex.Message;
                 _rows.Clear();
                 _grid.Rows.Clear();
                 _info.Text = "读取失败: " + ex.Message;
-                _log("[失败] 读取 " + row.Path + " —— " + ex.Message);
+                _log("[失败] 读取 " + item.Path + " —— " + ex.Message);
             }
         }
 
@@ -510,24 +510,24 @@ namespace DicomTagTool
                 var ps = anon != null ? new Pseudonymizer(anon.Prefix) : null;
                 var cache = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
                 int withChange = 0, totalChanges = 0;
-                foreach (PreviewFile w in snapshot)
+                foreach (PreviewFile item in snapshot)
                 {
                     if (ct.IsCancellationRequested) break;
                     try
                     {
-                        DicomFile f = DicomFile.Load(w.Path);
+                        DicomFile f = DicomFile.Load(item.Path);
                         int c = 0;
                         var changes = new List<string>();
                         if (anon != null) c = Anonymizer.Apply(f, anon, ps, cache, changes);
                         else c = TagEditor.ApplyRules(f, rules, gin, changes);
-                        w.Changes = c;
-                        w.Error = null;
+                        item.Changes = c;
+                        item.Error = null;
                         if (c > 0) { withChange++; totalChanges += c; }
                     }
                     catch (Exception ex)
                     {
-                        w.Error = ex.Message;
-                        w.Changes = 0;
+                        item.Error = ex.Message;
+                        item.Changes = 0;
                     }
                     _done++;
                 }
