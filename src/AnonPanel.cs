@@ -15,7 +15,7 @@ namespace DicomTagTool
     class AnonPanel : Panel
     {
         readonly Action<string> _log;
-        public Action PreviewRequested;     // 试运行预览由主窗体打开窗口
+        public Action PreviewRequested;     // 试运行预览由主窗体切到【查看标签】页
 
         TextBox _dir;
         ComboBox _filter;

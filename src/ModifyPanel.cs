@@ -12,7 +12,7 @@ namespace DicomTagTool
     {
         private readonly Action<string> _log;
 
-        // 对外暴露的控件
+        // 控件
         private TextBox _dir;
         private ComboBox _filter;
         private CheckBox _gin;
@@ -280,7 +280,7 @@ namespace DicomTagTool
         /// <summary>试运行预览用的规则，算法与真正的“开始处理”完全一致。</summary>
         public List<TagRule> RulesForPreview() { string e; return CollectRules(out e); }
 
-        /// <summary>供预览窗口使用。</summary>
+        /// <summary>供【查看标签】页预览使用。</summary>
         public bool GenerateNewUid { get { return _gin.Checked; } }
 
         // --------------------------------------------------------- 取规则表
