@@ -349,13 +349,14 @@ namespace DicomTagTool
                 ofd.Filter = "预设文件 (*.txt)|*.txt|所有文件 (*.*)|*.*";
                 ofd.InitialDirectory = System.IO.Path.GetDirectoryName(PresetPath());
                 if (ofd.ShowDialog() != DialogResult.OK) return;
+                string[] lines = System.IO.File.ReadAllLines(ofd.FileName, System.Text.Encoding.UTF8);   // 先读，读不了时规则表不动
                 _grid.Rows.Clear();
                 int n = 0;
-                foreach (string line in System.IO.File.ReadAllLines(ofd.FileName, System.Text.Encoding.UTF8))
+                foreach (string line in lines)
                 {
                     string t = line.Trim();
                     if (t.Length == 0 || t.StartsWith("#")) continue;
-                    string[] parts = t.Split('|');
+                    string[] parts = t.Split(new char[] { '|' }, 3);     // 值里可能也有 |
                     if (parts.Length < 2) continue;
                     uint tag;
                     if (!Util.TryParseTag(parts[0], out tag)) continue;

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace DicomTagTool
 {
@@ -38,6 +39,7 @@ namespace DicomTagTool
         {
             tag = 0;
             if (string.IsNullOrEmpty(text)) return false;
+            text = Regex.Replace(text, "(?<![0-9A-Fa-f])0[xX]", "");    // 0x 前缀里的 0 不是标签的数字
             StringBuilder sb = new StringBuilder(8);
             foreach (char c in text)
             {

@@ -274,6 +274,7 @@ namespace DicomTagTool
         // ============================================================
         private void Scan()
         {
+            if (!_scan.Enabled) return;     // 扫描或预览还没结束，不另起一次
             if (!Directory.Exists(_dir.Text))
             {
                 MessageBox.Show("请先选择一个存在的目录。", "提示");
@@ -300,7 +301,7 @@ namespace DicomTagTool
                 int seen = 0;
                 foreach (var p in all)
                 {
-                    if (ct.IsCancellationRequested) break;
+                    ct.ThrowIfCancellationRequested();     // 停止：任务以“已取消”结束，不当作完整结果
                     _done = ++seen;
                     if (!DicomFile.LooksLikeDicom(p)) continue;
                     string rel = GetRelative(root, p);
@@ -512,7 +513,7 @@ namespace DicomTagTool
                 int withChange = 0, totalChanges = 0;
                 foreach (PreviewFile item in snapshot)
                 {
-                    if (ct.IsCancellationRequested) break;
+                    ct.ThrowIfCancellationRequested();     // 停止：任务以“已取消”结束，不当作完整结果
                     try
                     {
                         DicomFile f = DicomFile.Load(item.Path);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -84,6 +85,56 @@ namespace DicomTagTool.Tests
 
                 Assert.Equal(new[] { "提示" }, boxes);
                 Assert.Null(((PreviewFile)files.Items[0]).Error);
+            }
+            Directory.Delete(dir, true);
+        }
+
+        // 预览全部文件 / 扫描进行中：点浏览不另起一次扫描；点停止以“已取消”结束，不当作完整结果
+        [Fact]
+        public void BusyViewerIgnoresBrowseAndStopEndsAsCanceled()
+        {
+            string dir = Dcm.NewDir(), a = Path.Combine(dir, "a.dcm");
+            Dcm.Write(dir, "a.dcm", Dcm.File(Dcm.ExplicitLE, Dcm.E(Tg.PatientName, "PN", "OLD")));
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            Dcm.Write(dir, "sub/b.dcm", Dcm.File(Dcm.ExplicitLE, Dcm.E(Tg.PatientName, "PN", "OLD")));
+            using (var form = new Form { ClientSize = new System.Drawing.Size(1120, 660) })
+            using (var accept = new Timer { Interval = 200 })
+            {
+                var viewer = new ViewerPanel(s => { }) { Dock = DockStyle.Fill, ModifyRulesProvider = () => new List<TagRule>() };
+                form.Controls.Add(viewer);
+                form.Show();
+                accept.Tick += delegate   // 选择目录的对话框直接点确定
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray()) box.AcceptButton.PerformClick();
+                };
+                accept.Start();
+                void Pump(Func<bool> until) { for (int i = 0; i < 100 && !until(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); } }
+                Control Find(Control c, Func<Control, bool> p) => p(c) ? c : c.Controls.Cast<Control>().Select(x => Find(x, p)).FirstOrDefault(x => x != null);
+                void Click(string text) => ((Button)Find(viewer, c => c is Button && c.Text == text)).PerformClick();
+                var files = (ListBox)Find(viewer, c => c is ListBox);
+                var info = (Label)Find(viewer, c => c is Label && c.Text.StartsWith("选择一个目录"));
+                var status = (Label)Find(viewer, c => c is Label && c.Text == "就绪");
+
+                viewer.StartPreview(0, dir);
+                Pump(() => files.Items.Count == 2);
+                // 把 a.dcm 换成命名管道：后台任务读到它就停住，直到这里打开一次写端；选中 b.dcm，界面线程不去读它
+                files.SelectedIndex = 1;
+                File.Delete(a);
+                Process.Start("mkfifo", a).WaitForExit();
+                bool Release() { using (new FileStream(a, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite)) return false; }
+
+                Click("预览全部文件");
+                Click("浏览…");
+                Assert.Equal(2, files.Items.Count);
+                Click("停止");
+                Pump(() => Release() || status.Text == "已取消");
+                Assert.Equal("已取消", status.Text);
+
+                Click("扫描目录");
+                Pump(() => status.Text == "已处理 1 / 2");
+                Click("停止");
+                Pump(() => Release() || info.Text == "扫描已取消。");
+                Assert.Equal("扫描已取消。", info.Text);
             }
             Directory.Delete(dir, true);
         }
