@@ -15,6 +15,9 @@ namespace DicomTagTool.Tests
         const uint ReferencedImageSequence = 0x00081140;
         const uint ReferencedSOPClassUID = 0x00081150;
 
+        static void Pump(Func<bool> until) { for (int i = 0; i < 100 && !until(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); } }
+        static Control Find(Control c, Func<Control, bool> p) => p(c) ? c : c.Controls.Cast<Control>().Select(x => Find(x, p)).FirstOrDefault(x => x != null);
+
         // 查看标签：改动前后对比出新增、修改、删除，序列内的变更在下一层
         [Fact]
         public void ViewerShowsAddedChangedDeletedAndNestedRows()
@@ -74,8 +77,6 @@ namespace DicomTagTool.Tests
                     foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray()) { boxes.Add(box.Text); box.Close(); }
                 };
                 closer.Start();
-                void Pump(Func<bool> until) { for (int i = 0; i < 100 && !until(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); } }
-                Control Find(Control c, Func<Control, bool> p) => p(c) ? c : c.Controls.Cast<Control>().Select(x => Find(x, p)).FirstOrDefault(x => x != null);
                 var files = (ListBox)Find(viewer, c => c is ListBox);
 
                 viewer.StartPreview(1, dir);
@@ -108,8 +109,6 @@ namespace DicomTagTool.Tests
                     foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray()) box.AcceptButton.PerformClick();
                 };
                 accept.Start();
-                void Pump(Func<bool> until) { for (int i = 0; i < 100 && !until(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); } }
-                Control Find(Control c, Func<Control, bool> p) => p(c) ? c : c.Controls.Cast<Control>().Select(x => Find(x, p)).FirstOrDefault(x => x != null);
                 void Click(string text) => ((Button)Find(viewer, c => c is Button && c.Text == text)).PerformClick();
                 var files = (ListBox)Find(viewer, c => c is ListBox);
                 var info = (Label)Find(viewer, c => c is Label && c.Text.StartsWith("选择一个目录"));
@@ -121,19 +120,19 @@ namespace DicomTagTool.Tests
                 files.SelectedIndex = 1;
                 File.Delete(a);
                 Process.Start("mkfifo", a).WaitForExit();
-                bool Release() { using (new FileStream(a, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite)) return false; }
+                void Release() { using (new FileStream(a, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite)) { } }
 
                 Click("预览全部文件");
                 Click("浏览…");
                 Assert.Equal(2, files.Items.Count);
                 Click("停止");
-                Pump(() => Release() || status.Text == "已取消");
+                Pump(() => { Release(); return status.Text == "已取消"; });
                 Assert.Equal("已取消", status.Text);
 
                 Click("扫描目录");
                 Pump(() => status.Text == "已处理 1 / 2");
                 Click("停止");
-                Pump(() => Release() || info.Text == "扫描已取消。");
+                Pump(() => { Release(); return info.Text == "扫描已取消。"; });
                 Assert.Equal("扫描已取消。", info.Text);
             }
             Directory.Delete(dir, true);
